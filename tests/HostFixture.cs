@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Logging;
+using TooManyEmotes.Example;
+using UnityEngine;
+using Xunit;
+
+namespace TooManyEmotes.Tests
+{
+    // The example host, started once for the test process: the plugin's statics and Harmony
+    // patches are process-wide, so every test that uses it runs in this one collection.
+    [CollectionDefinition("host", DisableParallelization = true)]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+
+    public class HostFixture
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "tme-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly List<string> Log = new List<string>();
+        public Host Host { get; }
+
+        public HostFixture()
+        {
+            ManualLogSource.Logged += line => { lock (Log) Log.Add(line); };
+            Host = Host.Start(Path.Combine(Root, "BepInEx"));
+            Run("wait 1");
+        }
+
+        public Character Player => Host.World.LocalPlayer;
+        public Character Remote => Host.World.RemotePlayer;
+
+        // Runs the example's commands, one a line, and returns what `show` printed.
+        public string Run(params string[] lines)
+        {
+            var output = new StringWriter();
+            foreach (var line in lines) Host.Run(line, output);
+            return output.ToString();
+        }
+
+        public static string ConfigText => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", Plugin.GUID + ".cfg"));
+
+        // Leaves the player as a test found it: wheel closed, no emote, pose or zoom.
+        public void Reset()
+        {
+            var menu = RadialMenu.For(Player);
+            if (menu.IsOpen) menu.Close();
+            EmoteController.For(Player).StopAll();
+            EmoteController.For(Remote).Stop();
+            Run("wait 3");
+        }
+    }
+}
