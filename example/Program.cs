@@ -82,12 +82,21 @@ namespace TooManyEmotes.Example
         {
             foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>().Where(t => t.enabled && t.text.Length > 0))
                 output.WriteLine($"[show] text {text.name}: {text.text.Replace("\n", " / ")}");
-            foreach (var character in CharacterManager.Instance.Characters.Values)
+            // Every animator: the characters' and the wheel's preview copy.
+            foreach (var animator in UnityEngine.Object.FindObjectsOfType<Animator>())
             {
-                var playing = character.Animator.HostPlaying()
-                    .Select(p => $"{p.clip} t={p.time:0.00} w={p.weight:0.00}");
-                output.WriteLine($"[show] {character.Name}: {string.Join(", ", playing)}; right hand "
-                    + $"{(character.CurrentWeapon != null ? character.CurrentWeapon.Name + (character.Sheathed ? " (sheathed)" : " (drawn)") : "empty")}, "
+                var character = animator.GetComponent<Character>();
+                var top = animator.transform;
+                while (top.parent != null) top = top.parent;
+                var playing = animator.HostPlaying().Select(p => $"{p.clip} t={p.time:0.00} w={p.weight:0.00}");
+                output.Write($"[show] {(character != null ? character.Name : top.name)}: {string.Join(", ", playing)}; "
+                    + $"SpellType {animator.GetInteger("SpellType")}");
+                if (character == null)
+                {
+                    output.WriteLine();
+                    continue;
+                }
+                output.WriteLine($"; right hand {(character.CurrentWeapon != null ? character.CurrentWeapon.Name + (character.Sheathed ? " (sheathed)" : " (drawn)") : "empty")}, "
                     + $"left hand {(character.LeftHandEquipment != null ? character.LeftHandEquipment.Name : "empty")}");
                 var camera = character.CharacterCamera != null ? character.CharacterCamera.CameraScript : null;
                 if (camera != null)

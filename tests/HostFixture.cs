@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Logging;
 using TooManyEmotes.Example;
 using UnityEngine;
@@ -40,6 +41,16 @@ namespace TooManyEmotes.Tests
         }
 
         public static string ConfigText => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", Plugin.GUID + ".cfg"));
+
+        // A new item of the prefab with this name, equipped on the player.
+        public Equipment Equip(string name)
+        {
+            var prefab = ResourcesPrefabManager.ITEM_PREFABS.Values.First(i => i.Name == name);
+            var item = (Equipment)ItemManager.Instance.GenerateItemNetwork(prefab.ItemID);
+            Player.Inventory.TakeItem(item, false);
+            Player.Inventory.EquipItem(item, false);
+            return item;
+        }
 
         // Leaves the player as a test found it: wheel closed, no emote, pose or zoom.
         public void Reset()
