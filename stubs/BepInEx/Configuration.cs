@@ -52,7 +52,6 @@ namespace BepInEx.Configuration
         public string Key { get; internal set; }
         public ConfigDescription Description { get; internal set; }
         internal abstract string Serialized { get; }
-        internal abstract void Read(string text);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -79,7 +78,7 @@ namespace BepInEx.Configuration
 
         internal override string Serialized => TomlConverter.Write(value);
 
-        internal override void Read(string text)
+        internal void Read(string text)
         {
             // A value that doesn't parse keeps the default.
             try { value = (T)TomlConverter.Read(text, typeof(T)); }

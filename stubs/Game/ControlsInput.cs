@@ -73,26 +73,10 @@ public class RewiredInputs
         { ControlsInput.GetGameplayActionName(ControlsInput.GameplayActions.Attack2), KeyCode.Mouse1 },
     };
 
-    // Other actions (the plugin's own) with their held state and the frame it last changed.
-    readonly Dictionary<string, (bool held, int frame)> custom = new Dictionary<string, (bool held, int frame)>();
+    // Other actions (the plugin's own) are bound to no key here and read as released.
+    public bool GetButton(string _action) => bound.TryGetValue(_action, out KeyCode key) && Input.GetKey(key);
 
-    public bool GetButton(string _action) =>
-        bound.TryGetValue(_action, out KeyCode key) ? Input.GetKey(key) : custom.TryGetValue(_action, out var state) && state.held;
+    public bool GetButtonDown(string _action) => bound.TryGetValue(_action, out KeyCode key) && Input.GetKeyDown(key);
 
-    public bool GetButtonDown(string _action) =>
-        bound.TryGetValue(_action, out KeyCode key) ? Input.GetKeyDown(key)
-            : custom.TryGetValue(_action, out var state) && state.held && state.frame == Time.frameCount;
-
-    public bool GetButtonUp(string _action) =>
-        bound.TryGetValue(_action, out KeyCode key) ? Input.GetKeyUp(key)
-            : custom.TryGetValue(_action, out var state) && !state.held && state.frame == Time.frameCount;
-
-    // Host-only: holds or releases an action that is bound to no key, from the next frame on.
-    public void SetButton(string action, bool held)
-    {
-        if (!custom.TryGetValue(action, out var state) || state.held != held)
-        {
-            custom[action] = (held, Time.frameCount + 1);
-        }
-    }
+    public bool GetButtonUp(string _action) => bound.TryGetValue(_action, out KeyCode key) && Input.GetKeyUp(key);
 }

@@ -12,15 +12,12 @@ namespace SideLoader
 
     public enum ControlType
     {
-        Keyboard,
-        Gamepad,
-        Both,
+        Both = 2,
     }
 
     public enum InputType
     {
-        Axis,
-        Button,
+        Button = 1,
     }
 
     public static class SL

@@ -12,14 +12,11 @@ namespace UnityEngine
     public enum AnimatorCullingMode
     {
         AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2,
     }
 
     public enum AnimatorUpdateMode
     {
         Normal = 0,
-        AnimatePhysics = 1,
         UnscaledTime = 2,
     }
 
@@ -152,11 +149,9 @@ namespace UnityEngine
             if (index >= 0) values[index] = value;
         }
 
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get(id, AnimatorControllerParameterType.Bool) != 0f;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => Get(id, AnimatorControllerParameterType.Float);
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => Set(id, AnimatorControllerParameterType.Float, value);
@@ -249,7 +244,6 @@ namespace UnityEngine
 
         public float GetIKPositionWeight(AvatarIKGoal goal) => ikPositionWeights[(int)goal];
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) => ikPositionWeights[(int)goal] = Math.Max(0f, Math.Min(1f, value));
-        public float GetIKRotationWeight(AvatarIKGoal goal) => ikRotationWeights[(int)goal];
         public void SetIKRotationWeight(AvatarIKGoal goal, float value) => ikRotationWeights[(int)goal] = Math.Max(0f, Math.Min(1f, value));
 
         // Host-only: what the animator plays. The clips that playing graphs bound to it reach, with

@@ -30,10 +30,7 @@ namespace UnityEngine
 
     public enum AvatarIKGoal
     {
-        LeftFoot = 0,
-        RightFoot = 1,
         LeftHand = 2,
-        RightHand = 3,
     }
 
     public struct HumanLimit

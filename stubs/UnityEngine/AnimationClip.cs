@@ -4,10 +4,6 @@ namespace UnityEngine
 {
     public class AnimationClip : Object
     {
-        public AnimationClip()
-        {
-        }
-
         // Host-only: a clip as read from a placeholder bundle.
         public AnimationClip(string name, float length, bool loop)
         {

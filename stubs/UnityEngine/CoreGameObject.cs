@@ -159,7 +159,5 @@ namespace UnityEngine
                 (this as MonoBehaviour)?.Refresh();
             }
         }
-
-        public bool isActiveAndEnabled => isEnabled && !destroyed && gameObject.activeInHierarchy;
     }
 }

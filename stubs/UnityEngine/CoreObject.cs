@@ -30,8 +30,6 @@ namespace UnityEngine
             }
         }
 
-        public int GetInstanceID() => id;
-
         static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
 
         public static bool operator ==(Object x, Object y)
@@ -96,11 +94,8 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
         // Without a parent the copy keeps the original's place in the world.
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Clone(original, parent, worldPositionStays);
 

@@ -77,7 +77,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -94,8 +93,6 @@ namespace UnityEngine
 
         // A zero scale has no inverse; it maps to 0 rather than infinity.
         static float Divide(float value, float by) => by == 0f ? 0f : value / by;
-
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public void LookAt(Vector3 worldPosition)
         {

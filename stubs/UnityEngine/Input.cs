@@ -25,9 +25,7 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta => new Vector2(0f, scroll);
 
         // No smoothing: the axes read as their raw values.
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-
-        public static float GetAxisRaw(string axisName)
+        public static float GetAxis(string axisName)
         {
             switch (axisName)
             {

@@ -124,8 +124,6 @@ namespace UnityEngine.Playables
 
         public void Play() => Data.playing = true;
 
-        public void Stop() => Data.playing = false;
-
         public void Destroy()
         {
             Data.destroyed = true;
@@ -133,8 +131,6 @@ namespace UnityEngine.Playables
         }
 
         public void SetTimeUpdateMode(DirectorUpdateMode value) => Data.mode = value;
-
-        public DirectorUpdateMode GetTimeUpdateMode() => Data.mode;
 
         // Manual graphs only move here; any graph may be evaluated, playing or not.
         public void Evaluate(float deltaTime = 0f) => Advance(Data, deltaTime);

@@ -20,7 +20,6 @@ namespace UnityEngine.Animations
         public bool IsValid() => handle.IsValid();
         public void Play() => handle.Node.state = PlayState.Playing;
         public void Pause() => handle.Node.state = PlayState.Paused;
-        public PlayState GetPlayState() => handle.Node.state;
         public void SetTime(double value) => handle.Node.time = value;
         public double GetTime() => handle.Node.time;
     }
@@ -38,12 +37,6 @@ namespace UnityEngine.Animations
             new AnimationMixerPlayable(graph.Add(null, inputCount));
 
         public PlayableHandle GetHandle() => handle;
-        public bool IsValid() => handle.IsValid();
-        public void Play() => handle.Node.state = PlayState.Playing;
-        public void Pause() => handle.Node.state = PlayState.Paused;
-        public PlayState GetPlayState() => handle.Node.state;
-        public void SetTime(double value) => handle.Node.time = value;
-        public double GetTime() => handle.Node.time;
         public void SetInputWeight(int inputIndex, float weight) => handle.Node.weights[inputIndex] = weight;
         public float GetInputWeight(int inputIndex) => handle.Node.weights[inputIndex];
     }
@@ -63,7 +56,6 @@ namespace UnityEngine.Animations
             new AnimationPlayableOutput(graph.AddOutput(name, target));
 
         public bool IsValid() => data != null && !data.graph.destroyed;
-        public float GetWeight() => Data.weight;
         public void SetWeight(float value) => Data.weight = value;
 
         public void SetSourcePlayable<V>(V value) where V : struct, IPlayable

@@ -9,17 +9,11 @@ namespace UnityEngine
     {
         Skybox = 1,
         SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
     }
 
     public enum RenderingPath
     {
-        UsePlayerSettings = -1,
-        VertexLit = 0,
         Forward = 1,
-        DeferredLighting = 2,
-        DeferredShading = 3,
     }
 
     public class Camera : Behaviour

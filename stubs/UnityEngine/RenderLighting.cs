@@ -4,17 +4,13 @@ namespace UnityEngine
 {
     public enum LightType
     {
-        Spot = 0,
         Directional = 1,
         Point = 2,
-        Area = 3,
     }
 
     public enum LightShadows
     {
         None = 0,
-        Hard = 1,
-        Soft = 2,
     }
 
     public class Light : Behaviour
@@ -47,8 +43,6 @@ namespace UnityEngine.Rendering
     public enum AmbientMode
     {
         Skybox = 0,
-        Trilight = 1,
         Flat = 3,
-        Custom = 4,
     }
 }

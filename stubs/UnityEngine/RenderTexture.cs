@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
     }
 
     public enum RenderTextureFormat
@@ -20,7 +19,6 @@ namespace UnityEngine
 
     public enum TextureWrapMode
     {
-        Repeat = 0,
         Clamp = 1,
     }
 

@@ -6,7 +6,6 @@ namespace UnityEngine
     {
         ScreenSpaceOverlay = 0,
         ScreenSpaceCamera = 1,
-        WorldSpace = 2,
     }
 
     public class Canvas : Behaviour
@@ -43,15 +42,8 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft,
-        UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight,
+        UpperLeft = 0,
+        MiddleCenter = 4,
     }
 
     public enum HorizontalWrapMode
@@ -70,7 +62,5 @@ namespace UnityEngine
     {
         Normal,
         Bold,
-        Italic,
-        BoldAndItalic,
     }
 }

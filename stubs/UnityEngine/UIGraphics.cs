@@ -17,27 +17,18 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled,
+            Simple = 0,
+            Filled = 3,
         }
 
         public enum FillMethod
         {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
-            Radial360,
+            Radial360 = 4,
         }
 
         public enum Origin360
         {
-            Bottom,
-            Right,
-            Top,
-            Left,
+            Top = 2,
         }
 
         public Sprite sprite { get; set; }
