@@ -59,12 +59,8 @@ namespace TooManyEmotes
                 if (character == null || !character.IsLocalPlayer || character.OwnerPlayerSys == null) continue;
                 int playerID = character.OwnerPlayerSys.PlayerID;
 
-                if (MenuInput.OpenDown(playerID))
-                {
-                    var wheel = RadialMenu.For(character);
-                    if (wheel != null && !wheel.IsOpen) wheel.Open();
-                }
-                var menu = character.CharacterUI != null ? character.CharacterUI.GetComponentInChildren<RadialMenu>(true) : null;
+                var menu = RadialMenu.For(character);
+                if (menu != null && !menu.IsOpen && MenuInput.OpenDown(playerID)) menu.Open();
 
                 var controller = character.GetComponent<EmoteController>();
                 int zoom = MenuInput.ZoomStep(playerID, out bool notch);
