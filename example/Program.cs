@@ -51,6 +51,10 @@ namespace TooManyEmotes.Example
                     Input.SetMouseMove(Number(words[1]), Number(words[2]));
                     EngineHost.RunFrame();
                     break;
+                case "stick":
+                    Input.SetRightStick(Number(words[1]), Number(words[2]));
+                    EngineHost.RunFrame();
+                    break;
                 case "scroll":
                     Input.SetScroll(Number(words[1]));
                     EngineHost.RunFrame();
@@ -81,7 +85,12 @@ namespace TooManyEmotes.Example
         public void Show(TextWriter output)
         {
             foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>().Where(t => t.enabled && t.text.Length > 0))
-                output.WriteLine($"[show] text {text.name}: {text.text.Replace("\n", " / ")}");
+            {
+                // Each local player has a UI of their own.
+                var ui = text.GetComponentInParent<CharacterUI>();
+                var owner = CharacterManager.Instance.Characters.Values.FirstOrDefault(c => ui != null && c.CharacterUI == ui);
+                output.WriteLine($"[show] text {text.name} ({(owner != null ? owner.Name : "no player")}): {text.text.Replace("\n", " / ")}");
+            }
             // Every animator: the characters' and the wheel's preview copy.
             foreach (var animator in UnityEngine.Object.FindObjectsOfType<Animator>())
             {

@@ -1,5 +1,5 @@
 // The game's part of the example host: a loaded level in a Photon room with the local player, a
-// second player's character, the item prefabs, the cosmetic skills (one of the base game, two from
+// split-screen player on a gamepad beside them, a second client's character, the item prefabs, the cosmetic skills (one of the base game, two from
 // a SideLoader pack) and the base character that SideLoader spawns from. The plugin is not added.
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +13,7 @@ namespace TooManyEmotes.Example
     {
         public Character LocalPlayer { get; private set; }
         public Character RemotePlayer { get; private set; }
+        public Character SplitPlayer { get; private set; }
 
         const int SwordID = 2000010;
         const int FireworksID = 8100010;
@@ -41,7 +42,11 @@ namespace TooManyEmotes.Example
             var world = new World();
             world.LocalPlayer = Spawn(NewCharacter("Player 1", controller, true, 1, null), "player1", Vector3.zero, 0f);
             world.RemotePlayer = Spawn(NewCharacter("Player 2", controller, false, 2, null), "player2", new Vector3(0f, 0f, 3f), 180f);
-            SetUpLocalPlayer(world.LocalPlayer);
+            world.SplitPlayer = Spawn(NewCharacter("Player 3", controller, true, 1, null), "player3", new Vector3(2f, 0f, 0f), 0f);
+            var keyboard = new RewiredInputs();
+            keyboard.Bind(ControlsInput.GetGameplayActionName(ControlsInput.GameplayActions.Attack2), KeyCode.Mouse1);
+            SetUpLocalPlayer(world.LocalPlayer, 0, keyboard, "Main Camera");
+            SetUpLocalPlayer(world.SplitPlayer, 1, GamepadBindings(), "Player 3 Camera");
 
             PhotonNetwork.inRoom = true;
             PhotonNetwork.offlineMode = false;
@@ -242,11 +247,34 @@ namespace TooManyEmotes.Example
             };
         }
 
-        // The local player's UI, camera, inputs, drawn sword and learned cosmetic skills.
-        static void SetUpLocalPlayer(Character player)
+        // The gamepad's buttons for the split-screen player, as the README lists them.
+        static readonly (string action, KeyCode button)[] GamepadButtons =
         {
-            player.OwnerPlayerSys = new PlayerSystem { PlayerID = 0 };
-            ControlsInput.m_playerInputManager[0] = new RewiredInputs();
+            (ControlsInput.InteractAction, KeyCode.JoystickButton0),
+            (ControlsInput.MenuCancelAction, KeyCode.JoystickButton1),
+            (ControlsInput.Attack1Action, KeyCode.JoystickButton2),
+            (ControlsInput.GetGameplayActionName(ControlsInput.GameplayActions.Attack2), KeyCode.JoystickButton3),
+            (MenuInput.PreviousPageAction, KeyCode.JoystickButton4),
+            (MenuInput.NextPageAction, KeyCode.JoystickButton5),
+            (MenuInput.NextCategoryAction, KeyCode.JoystickButton6),
+            (MenuInput.OpenAction, KeyCode.JoystickButton7),
+            (MenuInput.ZoomOutAction, KeyCode.JoystickButton8),
+            (MenuInput.ZoomInAction, KeyCode.JoystickButton9),
+            (MenuInput.FavoriteAction, KeyCode.JoystickButton10),
+        };
+
+        static RewiredInputs GamepadBindings()
+        {
+            var inputs = new RewiredInputs { Gamepad = true };
+            foreach (var (action, button) in GamepadButtons) inputs.Bind(action, button);
+            return inputs;
+        }
+
+        // A local player's UI, camera, inputs, drawn sword and learned cosmetic skills.
+        static void SetUpLocalPlayer(Character player, int playerID, RewiredInputs inputs, string cameraName)
+        {
+            player.OwnerPlayerSys = new PlayerSystem { PlayerID = playerID };
+            ControlsInput.m_playerInputManager[playerID] = inputs;
 
             var canvas = new GameObject("Canvas", typeof(RectTransform));
             canvas.layer = 5;
@@ -264,7 +292,7 @@ namespace TooManyEmotes.Example
             text.font = new Font { name = "GameFont" };
             text.text = player.Name;
 
-            var camera = new GameObject("Main Camera");
+            var camera = new GameObject(cameraName);
             var characterCamera = camera.AddComponent<CharacterCamera>();
             characterCamera.CameraScript = camera.AddComponent<Camera>();
             characterCamera.TargetCharacter = player;

@@ -31,6 +31,7 @@ namespace TooManyEmotes.Tests
 
         public Character Player => Host.World.LocalPlayer;
         public Character Remote => Host.World.RemotePlayer;
+        public Character Split => Host.World.SplitPlayer;
 
         // Runs the example's commands, one a line, and returns what `show` printed.
         public string Run(params string[] lines)
@@ -52,12 +53,15 @@ namespace TooManyEmotes.Tests
             return item;
         }
 
-        // Leaves the player as a test found it: wheel closed, no emote, pose or zoom.
+        // Leaves the local players as a test found them: wheel closed, no emote, pose or zoom.
         public void Reset()
         {
-            var menu = RadialMenu.For(Player);
-            if (menu.IsOpen) menu.Close();
-            EmoteController.For(Player).StopAll();
+            foreach (var player in new[] { Player, Split })
+            {
+                var menu = RadialMenu.For(player);
+                if (menu.IsOpen) menu.Close();
+                EmoteController.For(player).StopAll();
+            }
             EmoteController.For(Remote).Stop();
             Run("wait 3");
         }

@@ -4,7 +4,8 @@ using Xunit;
 
 namespace TooManyEmotes.Tests
 {
-    // The rules the jobs rest on: names, zoom inputs and limits, finger curl, entry guards.
+    // The rules the jobs rest on: names, zoom inputs and limits, finger curl, entry guards, confirming
+    // with Interact.
     [Collection("host")]
     public class RulesTests
     {
@@ -124,6 +125,21 @@ namespace TooManyEmotes.Tests
             menu.SetCategory(MenuCatalog.FavoritesTab);
             host.Run("press Escape", "press BackQuote", "wait 0.3");
             Assert.Equal(MenuCatalog.AllTab, menu.Category);
+        }
+
+        [Fact]
+        public void InteractConfirmsAStickyWheelOnlyOnAGamepad()
+        {
+            var menu = RadialMenu.For(host.Player);
+            host.Run("press BackQuote", "wait 0.3", "mouse 0 30", "press E");
+            Assert.True(menu.IsOpen);
+
+            var padMenu = RadialMenu.For(host.Split);
+            host.Run("press JoystickButton7", "wait 0.3");
+            padMenu.SetCategory(MenuCatalog.TooManyEmotesTab);
+            host.Run("stick 0 1", "press JoystickButton0", "stick 0 0", "wait 0.3");
+            Assert.False(padMenu.IsOpen);
+            Assert.True(EmoteController.For(host.Split).IsEmoting);
         }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -6,7 +8,8 @@ using Xunit;
 
 namespace TooManyEmotes.Tests
 {
-    // Jobs 2, 5, 6 and 7: the wheel, favourites, the game's poses and skills, the preview.
+    // Jobs 2, 5, 6, 7 and 11: the wheel, favourites, the game's poses and skills, the preview, a
+    // split-screen player's wheel on the gamepad.
     [Collection("host")]
     public class WheelTests
     {
@@ -43,6 +46,43 @@ namespace TooManyEmotes.Tests
         }
 
         [Fact]
+        public void SplitScreenGamepadPlayerAimsWithTheStickPagesAndPlaysOnTheirOwnCharacter()
+        {
+            var padMenu = RadialMenu.For(host.Split);
+            host.Run("hold JoystickButton7");
+            padMenu.SetCategory(MenuCatalog.TooManyEmotesTab);
+            var show = host.Run("stick 1 0", "wait 0.2", "stick 0 0", "wait 0.2", "show");
+            // The stick springing back into its dead zone keeps the hover.
+            Assert.Equal(2, padMenu.Hovered);
+            Assert.Contains($"text Name (Player 3): {padMenu.HoveredEntry.Label}", show);
+            Assert.Contains("text Hint (Player 3): Stick: choose   center: stop / Page / Category / Favorite: see Controls", show);
+            Assert.False(menu.IsOpen);
+            host.Run("press JoystickButton5");
+            Assert.Equal(1, padMenu.Page);
+
+            var chosen = (EmoteEntry)padMenu.HoveredEntry;
+            var sent = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(sent);
+            try
+            {
+                host.Run("release JoystickButton7", "wait 0.5");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Same(chosen.Emote, EmoteController.For(host.Split).Current);
+            Assert.Null(controller.Current);
+            Assert.Contains($"[TME1, play, player3, {chosen.Emote.Name}, 0.00]", sent.ToString());
+
+            // The keyboard opens only the mouse owner's wheel.
+            host.Run("press BackQuote", "wait 0.3");
+            Assert.True(menu.IsOpen);
+            Assert.False(padMenu.IsOpen);
+        }
+
+        [Fact]
         public void OpenWheelPagesShowsItsTextsAndBlocksTheGamesInputs()
         {
             var player = host.Player;
@@ -50,9 +90,9 @@ namespace TooManyEmotes.Tests
             Assert.True(menu.IsOpen);
             var show = host.Run("scroll -1", "mouse 0 30", "show");
             Assert.Contains("Too Many Emotes</color></b>", show);
-            Assert.Contains($"text Title: page 2/{menu.PageCount}", show);
-            Assert.Contains($"text Label0: {menu.Entries[8].Label}", show);
-            Assert.Contains("text Hint: Wheel: page   Tab: category / F: favorite   center: stop", show);
+            Assert.Contains($"text Title (Player 1): page 2/{menu.PageCount}", show);
+            Assert.Contains($"text Label0 (Player 1): {menu.Entries[8].Label}", show);
+            Assert.Contains("text Hint (Player 1): Wheel: page   Tab: category / F: favorite   center: stop", show);
             host.Run("press Tab");
             Assert.Equal(MenuCatalog.FavoritesTab, menu.Category);
 
@@ -91,7 +131,7 @@ namespace TooManyEmotes.Tests
             host.Run("mouse 0 30");
             var key = menu.HoveredEntry.Key;
             var show = host.Run("press F", "show");
-            Assert.Contains($"text Name: {menu.HoveredEntry.Label} *", show);
+            Assert.Contains($"text Name (Player 1): {menu.HoveredEntry.Label} *", show);
             Assert.Contains("Favorites = " + key, HostFixture.ConfigText);
             menu.SetCategory(MenuCatalog.FavoritesTab);
             Assert.Equal(new[] { key }, menu.Entries.Select(e => e.Key));
@@ -116,7 +156,7 @@ namespace TooManyEmotes.Tests
             Assert.Equal(Character.SpellCastType.Sit, player.CurrentSpellCast);
 
             var show = host.Run("press BackQuote", "wait 0.3", "show");
-            Assert.Contains("text Name: <color=#c0c0c0>Stop</color>", show);
+            Assert.Contains("text Name (Player 1): <color=#c0c0c0>Stop</color>", show);
             host.Run("press Mouse0", "wait 0.5");
             Assert.False(player.IsCasting);
             Assert.True(player.InLocomotion);

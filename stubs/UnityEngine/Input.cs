@@ -12,6 +12,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         static float mouseX, mouseY, scroll;
+        static Vector2 rightStick;
 
         public static bool GetKey(KeyCode key) => heldKeys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
@@ -31,6 +32,9 @@ namespace UnityEngine
             {
                 case "Mouse X": return mouseX;
                 case "Mouse Y": return mouseY;
+                // The gamepad's right stick, as the game's input settings name its axes.
+                case "Right Stick X": return rightStick.x;
+                case "Right Stick Y": return rightStick.y;
                 default: throw new ArgumentException("Input Axis " + axisName + " is not setup.");
             }
         }
@@ -53,6 +57,12 @@ namespace UnityEngine
         public static void SetScroll(float delta)
         {
             scroll += delta;
+        }
+
+        // Host-only: the right stick stays where it is put until it is moved again.
+        public static void SetRightStick(float x, float y)
+        {
+            rightStick = new Vector2(x, y);
         }
 
         // Frame step 2: key edges against the previous frame.
@@ -121,5 +131,7 @@ namespace UnityEngine
         RightAlt = 307,
         LeftAlt = 308,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
+        JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10,
     }
 }
