@@ -1,6 +1,7 @@
 // The game's part of the example host: a loaded level in a Photon room with the local player, a
-// split-screen player on a gamepad beside them, a second client's character, the item prefabs, the cosmetic skills (one of the base game, two from
-// a SideLoader pack) and the base character that SideLoader spawns from. The plugin is not added.
+// split-screen player on a gamepad beside them, a second client's character, the item prefabs,
+// the cosmetic skills (one of the base game, two from a SideLoader pack) and the base character
+// that SideLoader spawns from. The plugin is not added.
 using System.Collections.Generic;
 using System.Linq;
 using SideLoader;

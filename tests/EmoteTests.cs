@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -155,21 +153,14 @@ namespace TooManyEmotes.Tests
         [Fact]
         public void CoopPlayIsBroadcastAndAnotherPlayersMessagesApplyToTheirCharacter()
         {
-            var sent = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(sent);
-            try
+            var sent = HostFixture.Printed(() =>
             {
                 controller.Play(EmoteLibrary.ByName["get_down"], null);
                 host.Run("wait 0.5", "net hello - - 0 2");
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains("[Photon] RaiseEvent 113 [TME1, play, player1, get_down, 0.00] to Others", sent.ToString());
+            });
+            Assert.Contains("[Photon] RaiseEvent 113 [TME1, play, player1, get_down, 0.00] to Others", sent);
             // The hello is answered with what plays now.
-            Assert.Contains("[TME1, play, player1, get_down, 0.50]", sent.ToString());
+            Assert.Contains("[TME1, play, player1, get_down, 0.50]", sent);
 
             var remote = EmoteController.For(host.Remote);
             host.Run("net play player2 get_down 4 2", "wait 0.5");

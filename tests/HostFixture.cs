@@ -41,6 +41,23 @@ namespace TooManyEmotes.Tests
             return output.ToString();
         }
 
+        // What the action writes to the console, such as the Photon stand-in's raised events.
+        public static string Printed(Action action)
+        {
+            var printed = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(printed);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return printed.ToString();
+        }
+
         public static string ConfigText => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", Plugin.GUID + ".cfg"));
 
         // A new item of the prefab with this name, equipped on the player.

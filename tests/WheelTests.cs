@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -61,20 +59,10 @@ namespace TooManyEmotes.Tests
             Assert.Equal(1, padMenu.Page);
 
             var chosen = (EmoteEntry)padMenu.HoveredEntry;
-            var sent = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(sent);
-            try
-            {
-                host.Run("release JoystickButton7", "wait 0.5");
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            var sent = HostFixture.Printed(() => host.Run("release JoystickButton7", "wait 0.5"));
             Assert.Same(chosen.Emote, EmoteController.For(host.Split).Current);
             Assert.Null(controller.Current);
-            Assert.Contains($"[TME1, play, player3, {chosen.Emote.Name}, 0.00]", sent.ToString());
+            Assert.Contains($"[TME1, play, player3, {chosen.Emote.Name}, 0.00]", sent);
 
             // The keyboard opens only the mouse owner's wheel.
             host.Run("press BackQuote", "wait 0.3");
