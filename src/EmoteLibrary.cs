@@ -91,10 +91,11 @@ namespace TooManyEmotes
                     if (!groups.TryGetValue(emote.SyncGroupName, out var list))
                         groups.Add(emote.SyncGroupName, list = new List<Emote>());
                     // Layered members sit at their layer index, with gaps padded by nulls;
-                    // unlayered ones are appended.
+                    // unlayered ones are appended, as is a member already in that slot.
                     if (emote.SyncLayer >= 0)
                     {
                         while (list.Count <= emote.SyncLayer) list.Add(null);
+                        if (list[emote.SyncLayer] != null) list.Add(list[emote.SyncLayer]);
                         list[emote.SyncLayer] = emote;
                     }
                     else

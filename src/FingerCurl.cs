@@ -437,9 +437,9 @@ namespace TooManyEmotes
 
                     // Pre-multiplying the world rotation turns the base about the world-space palm
                     // normal. E.g. extension 10°, side 1, convergence 2.5 at full weight gives a
-                    // 7.5° turn.
+                    // 12.5° turn.
                     finger.Base.rotation = Quaternion.AngleAxis(
-                        (extension - side2 * convergence) * weight, normal)
+                        (extension + side2 * convergence) * weight, normal)
                         * finger.Base.rotation;
                 }
             }

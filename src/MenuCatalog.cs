@@ -97,7 +97,7 @@ namespace TooManyEmotes
         {
             var cosmetic = CosmeticSkillsByTab(character);
             if (tab == OutwardTab) return OutwardEntries(cosmetic);
-            if (tab == TooManyEmotesTab) return EmoteEntries;
+            if (tab == TooManyEmotesTab) return cosmetic.TryGetValue(tab, out var own) ? own.Concat(EmoteEntries).ToList() : EmoteEntries;
             if (cosmetic.TryGetValue(tab, out var perMod)) return perMod;
 
             // The catch-all tabs show everything in every category, alphabetically.

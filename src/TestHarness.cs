@@ -533,14 +533,16 @@ namespace TooManyEmotes
             menu.Open(true);
             menu.SetAim(new Vector2(-1f, 0f));
             var starred = menu.HoveredEntry?.Key;
-            if (starred != null && !Favorites.Contains(starred)) { Favorites.Toggle(starred); }
+            bool added = starred != null && !Favorites.Contains(starred);
+            if (added) { Favorites.Toggle(starred); }
             menu.SetCategory("Favorites", false);
             menu.SetAim(new Vector2(0f, 1f));
             Log($"favorites: added {starred}, category entries={menu.Entries.Count} first={menu.Entries.FirstOrDefault()?.Key} hovered={menu.HoveredEntry?.Key}");
             Capture(character, "menu_favorites", ui: canvas);
             menu.Close();
-            // The starred entry is toggled again after the capture.
-            if (starred != null) { Favorites.Toggle(starred); }
+            // The entry starred here is unstarred again after the capture; a favourite the player
+            // already had stays.
+            if (added) { Favorites.Toggle(starred); }
 
             // Every tab, with the first entries of each.
             menu.Open(true);

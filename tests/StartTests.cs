@@ -44,6 +44,11 @@ namespace TooManyEmotes.Tests
             var assets = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
             foreach (var name in EmoteLibrary.BundleNames.Where(n => n != "emotes_2"))
                 File.Copy(Path.Combine(assets, name), Path.Combine(dir, name), true);
+            // A group whose unlayered member comes first and two of whose members share a layer.
+            File.AppendAllLines(Path.Combine(dir, "emotes_special"), new[]
+            {
+                "duet.solo 2.00", "duet.layer_0.lead 2.00", "duet.layer_1.back 2.00", "duet.layer_1.echo 2.00",
+            });
             // A bundle name can be loaded once at a time, so the plugin's own are let go first.
             foreach (var bundle in EmoteLibrary.Bundles) bundle.Unload(false);
             EmoteLibrary.Bundles.Clear();
@@ -53,6 +58,22 @@ namespace TooManyEmotes.Tests
 
             Assert.Contains(HostFixture.Log, l => l.StartsWith("[Error:") && l.Contains("Failed to load emote bundle") && l.EndsWith("emotes_2"));
             Assert.Equal(5, EmoteLibrary.Bundles.Count);
+
+            var duet = EmoteLibrary.All.Where(e => e.SyncGroupName == "duet").ToList();
+            try
+            {
+                Assert.Equal(4, duet.Count);
+                Assert.Equal(duet.OrderBy(e => e.Name), duet[0].SyncGroup.OrderBy(e => e.Name));
+            }
+            finally
+            {
+                foreach (var emote in duet)
+                {
+                    EmoteLibrary.All.Remove(emote);
+                    EmoteLibrary.ByName.Remove(emote.Name);
+                    EmoteLibrary.Menu.Remove(emote);
+                }
+            }
         }
     }
 }

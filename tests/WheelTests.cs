@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
+using SideLoader;
 using UnityEngine;
 using Xunit;
 
@@ -162,6 +164,23 @@ namespace TooManyEmotes.Tests
             Assert.True(controller.EmoteActive);
             host.Run("wait 3");
             Assert.False(controller.EmoteActive);
+
+            // A skill from this plugin's own pack is on the emote tab, before the emotes.
+            var packs = typeof(SL).GetField("folderPacks", BindingFlags.Static | BindingFlags.NonPublic);
+            var table = typeof(ModSources).GetField("modByItemID", BindingFlags.Static | BindingFlags.NonPublic);
+            var own = new SLPack { Name = "TooManyEmotes", ActualFolderName = "TooManyEmotes" };
+            own.AddContent("Waving.xml", new SL_Item { Target_ItemID = 8100010, New_ItemID = ((SkillEntry)menu.Entries[1]).ItemID });
+            SL.AddFolderPack(own);
+            table.SetValue(null, null);
+            try
+            {
+                Assert.Equal("Waving", MenuCatalog.Entries(MenuCatalog.TooManyEmotesTab, host.Player)[0].Label);
+            }
+            finally
+            {
+                ((IDictionary<string, SLPack>)packs.GetValue(null)).Remove(own.Name);
+                table.SetValue(null, null);
+            }
         }
 
         [Fact]
