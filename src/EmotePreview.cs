@@ -461,14 +461,14 @@ namespace TooManyEmotes
             holder.transform.position = origin;
             // The copy's path from "Character" matches the model's path from the source animator,
             // keeping its name (set below), so the avatar's bones resolve on the copy.
-            GameObject character2 = new GameObject("Character");
-            character2.transform.SetParent(holder.transform, false);
-            GameObject copy = UnityEngine.Object.Instantiate(model.gameObject, character2.transform, false);
+            GameObject characterRoot = new GameObject("Character");
+            characterRoot.transform.SetParent(holder.transform, false);
+            GameObject copy = UnityEngine.Object.Instantiate(model.gameObject, characterRoot.transform, false);
             copy.name = model.name;
             copy.transform.localPosition = model.localPosition;
             copy.transform.localRotation = model.localRotation;
             copy.transform.localScale = model.localScale;
-            character2.transform.localScale = source.transform.lossyScale;
+            characterRoot.transform.localScale = source.transform.lossyScale;
 
             // The body's material property blocks live in the original renderers; the copy gets the same ones.
             Renderer[] sources = model.GetComponentsInChildren<Renderer>(true);
@@ -490,7 +490,7 @@ namespace TooManyEmotes
                 Transform transform = source.GetBoneTransform(bone);
                 if (transform != null) driven.Add(transform);
             }
-            int replaced = 0;
+            int hiddenItems = 0;
             foreach (HumanBodyBones hand in new[] { HumanBodyBones.LeftHand, HumanBodyBones.RightHand })
             {
                 Transform socket = source.GetBoneTransform(hand);
@@ -504,7 +504,7 @@ namespace TooManyEmotes
                     {
                         // Held items are hidden rather than destroyed.
                         twin.gameObject.SetActive(false);
-                        replaced++;
+                        hiddenItems++;
                     }
                 }
             }
@@ -530,7 +530,7 @@ namespace TooManyEmotes
             foreach (Transform t in holder.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = layer;
 
             // The Animator is added after stripping, since Strip<Behaviour> would have removed it.
-            animator = character2.AddComponent<Animator>();
+            animator = characterRoot.AddComponent<Animator>();
             animator.avatar = source.avatar;
             animator.runtimeAnimatorController = source.runtimeAnimatorController;
             animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
@@ -573,7 +573,7 @@ namespace TooManyEmotes
             // A character caught mid-action leaves the copy in that state, so it falls back to
             // idle.
             if (!InLocomotion) animator.Play("Locomotion", 0, 0f);
-            Trace(string.Format("copy of '{0}': {1} hand items hidden, state Locomotion={2}", model.name, replaced, InLocomotion));
+            Trace(string.Format("copy of '{0}': {1} hand items hidden, state Locomotion={2}", model.name, hiddenItems, InLocomotion));
         }
 
         bool HasParameter(string name)

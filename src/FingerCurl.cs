@@ -15,7 +15,7 @@ namespace TooManyEmotes
         public enum Hands
         {
             /// <summary>
-            /// For returns None for clips not listed in Static, and Apply skips them.
+            /// For returns None for clips not listed in HandsByClip, and Apply skips them.
             /// </summary>
             None = 0,
             Left = 1,
@@ -110,7 +110,7 @@ namespace TooManyEmotes
         /// <summary>
         /// Clip name → hand(s) whose fingers the clip drives.
         /// </summary>
-        private static readonly Dictionary<string, Hands> Static = new Dictionary<string, Hands>
+        private static readonly Dictionary<string, Hands> HandsByClip = new Dictionary<string, Hands>
         {
             ["a_bar_song_start"] = Hands.Left | Hands.Right,
             ["a_tear_in_space_start"] = Hands.Left,
@@ -315,7 +315,7 @@ namespace TooManyEmotes
         public static Hands For(AnimationClip clip)
         {
             // Exact, case-sensitive match on the clip name. A null clip gives None.
-            if (clip != null && Static.TryGetValue(clip.name, out Hands hands))
+            if (clip != null && HandsByClip.TryGetValue(clip.name, out Hands hands))
                 return hands;
             return Hands.None;
         }
@@ -433,13 +433,13 @@ namespace TooManyEmotes
                         reach, normal);
                     // Which side of the middle the knuckle sits on, so the finger stays
                     // convergence degrees off on its own side. Mathf.Sign(0) is 1.
-                    float side2 = Mathf.Sign(Vector3.Dot(finger.Base.position - middle.Base.position, across));
+                    float ownSide = Mathf.Sign(Vector3.Dot(finger.Base.position - middle.Base.position, across));
 
                     // Pre-multiplying the world rotation turns the base about the world-space palm
-                    // normal. E.g. extension 10°, side 1, convergence 2.5 at full weight gives a
+                    // normal. E.g. extension 10°, ownSide 1, convergence 2.5 at full weight gives a
                     // 12.5° turn.
                     finger.Base.rotation = Quaternion.AngleAxis(
-                        (extension + side2 * convergence) * weight, normal)
+                        (extension + ownSide * convergence) * weight, normal)
                         * finger.Base.rotation;
                 }
             }

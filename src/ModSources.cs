@@ -36,12 +36,12 @@ namespace TooManyEmotes
                 {
                     var pack = value as SLPack;
                     if (pack == null) continue;
-                    string folder = DisplayName(FolderName(pack));
+                    string modName = DisplayName(FolderName(pack));
                     // Only items with their own new ID are recorded. If two packs create the same
                     // ID, the pack read later wins.
                     foreach (SL_Item content in pack.GetContentOfType<SL_Item>().Values)
                         if (content.New_ItemID != -1 && content.New_ItemID != content.Target_ItemID)
-                            modByItemID[content.New_ItemID] = folder;
+                            modByItemID[content.New_ItemID] = modName;
                 }
             }
             Plugin.Log.LogMessage($"Found {modByItemID.Count} items created by SideLoader packs");
