@@ -38,7 +38,7 @@ namespace TooManyEmotes
                 bool synced = emote.SyncGroup != null && emote.SyncLayer >= 0;
                 entries.Add(new EmoteEntry(emote, null, synced));
                 if (synced) entries.AddRange(emote.SyncGroup.Select(part =>
-                    (MenuEntry)new EmoteEntry(part, emote.DisplayName + " - " + part.VariantName, false)));
+                    new EmoteEntry(part, emote.DisplayName + " - " + part.VariantName, false)));
             }
             return entries.OrderBy(e => e.Label, StringComparer.InvariantCultureIgnoreCase).ToList();
         }

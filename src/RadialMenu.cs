@@ -8,7 +8,7 @@ namespace TooManyEmotes
     // The emote wheel, built in code rather than from a prefab.
     public class RadialMenu : MonoBehaviour
     {
-        public string Category { get; private set; } = "All";
+        public string Category { get; private set; } = MenuCatalog.AllTab;
         public List<string> Tabs { get; private set; } = new List<string>();
         public int Page { get; private set; }
         public int Hovered { get; private set; } = -1;
@@ -25,7 +25,7 @@ namespace TooManyEmotes
             ? null : Entries[Page * slots + Hovered];
 
         // The last category used survives closing the wheel.
-        static string lastCategory = "All";
+        static string lastCategory = MenuCatalog.AllTab;
 
         const float InnerRatio = 0.5f;
         const float TapTime = 0.25f;
@@ -108,7 +108,7 @@ namespace TooManyEmotes
                 Favorites.Toggle(HoveredEntry.Key);
                 // Reload the list so an entry that was unfavorited drops out of Favorites. SetPage
                 // wraps the kept page if the page count shrinks.
-                if (Category == "Favorites") SetCategory(Category, keepPage: true);
+                if (Category == MenuCatalog.FavoritesTab) SetCategory(Category, keepPage: true);
                 Refresh();
             }
 
@@ -168,7 +168,7 @@ namespace TooManyEmotes
             Tabs = MenuCatalog.Tabs(character);
             // && binds tighter than ||, so this falls back to "All" when the saved category is
             // gone, or when it is Favorites and none are set.
-            string start = !Tabs.Contains(lastCategory) || lastCategory == "Favorites" && Favorites.Keys.Count == 0 ? "All" : lastCategory;
+            string start = !Tabs.Contains(lastCategory) || lastCategory == MenuCatalog.FavoritesTab && Favorites.Keys.Count == 0 ? MenuCatalog.AllTab : lastCategory;
             SetCategory(start, keepPage: true);
 
             // The previous lock state is restored on close rather than forced to false.
@@ -310,15 +310,15 @@ namespace TooManyEmotes
             tabsText.text = CategoryTabs();
             titleText.text = $"page {Page + 1}/{PageCount}";
 
-            var entry2 = HoveredEntry;
-            if (PreviewShown) preview.Show(entry2, character);
+            var hovered = HoveredEntry;
+            if (PreviewShown) preview.Show(hovered, character);
             // "Stop" is offered only while an emote is active.
             bool playing = character != null && character.GetComponent<EmoteController>()?.EmoteActive == true;
 
-            nameText.text = entry2 != null
-                ? entry2.Label + (Favorites.Contains(entry2.Key) ? " *" : "")
+            nameText.text = hovered != null
+                ? hovered.Label + (Favorites.Contains(hovered.Key) ? " *" : "")
                 : playing ? "<color=#c0c0c0>Stop</color>"
-                : Entries.Count == 0 ? (Category == "Favorites" ? "No favorites yet" : "Nothing here")
+                : Entries.Count == 0 ? (Category == MenuCatalog.FavoritesTab ? "No favorites yet" : "Nothing here")
                 : "";
 
             hintText.text = MenuInput.IsGamepad(playerID)
@@ -349,7 +349,7 @@ namespace TooManyEmotes
             var font = FindFont();
 
             // Backing dim, outer ring, then the highlight underneath the labels.
-            NewImage("Ring", diskSprite, new Color(0f, 0f, 0f, MouseDeadZone), radius * 2f);
+            NewImage("Ring", diskSprite, new Color(0f, 0f, 0f, 0.35f), radius * 2f);
             NewImage("Band", ringSprite, new Color(0.06f, 0.06f, 0.07f, 0.8f), radius * 2f);
             highlight = NewImage("Highlight", ringSprite, new Color(0.85f, 0.62f, 0.25f, 0.6f), radius * 2f);
             highlight.type = Image.Type.Filled;

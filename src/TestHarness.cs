@@ -535,7 +535,7 @@ namespace TooManyEmotes
             var starred = menu.HoveredEntry?.Key;
             bool added = starred != null && !Favorites.Contains(starred);
             if (added) { Favorites.Toggle(starred); }
-            menu.SetCategory("Favorites", false);
+            menu.SetCategory(MenuCatalog.FavoritesTab, false);
             menu.SetAim(new Vector2(0f, 1f));
             Log($"favorites: added {starred}, category entries={menu.Entries.Count} first={menu.Entries.FirstOrDefault()?.Key} hovered={menu.HoveredEntry?.Key}");
             Capture(character, "menu_favorites", ui: canvas);
@@ -578,8 +578,8 @@ namespace TooManyEmotes
             Capture(character, "menu_mod_tab", ui: canvas);
 
             // The game's own skills and poses.
-            menu.SetCategory("Outward", false);
-            var outward = MenuCatalog.Entries("All", character).Where(e => !(e is EmoteEntry)).ToList();
+            menu.SetCategory(MenuCatalog.OutwardTab, false);
+            var outward = MenuCatalog.Entries(MenuCatalog.AllTab, character).Where(e => !(e is EmoteEntry)).ToList();
             Log("outward entries: " + string.Join(", ", outward.Select(e => $"{e.Key}='{e.Label}'")));
             menu.SetAim(new Vector2(0f, 1f));
             Capture(character, "menu_outward", ui: canvas);
@@ -598,7 +598,7 @@ namespace TooManyEmotes
                 yield return WaitRealtime(0.8f);
                 // Only skill entries have a learned skill whose cooldown is logged; cast entries
                 // show "-".
-                var skill = entry is SkillEntry ? SkillEntry.FindLearned(character, int.Parse(entry.Key.Substring(6))) : null;
+                var skill = entry is SkillEntry skillEntry ? SkillEntry.FindLearned(character, skillEntry.ItemID) : null;
                 Log($"outward play {entry.Key} '{entry.Label}': casting={character.IsCasting} cast={character.CurrentSpellCast} " +
                     "cooldown=" + (skill != null ? skill.InCooldown().ToString() : "-"));
                 Capture(character, "outward_" + new string(entry.Label.Where(char.IsLetterOrDigit).ToArray()));
@@ -786,7 +786,7 @@ namespace TooManyEmotes
             var sent = new List<string>();
             // Only the message kind at index 1 is kept, so the log lists the order of sends.
             EmoteNetwork.TestSink = message => sent.Add((string)message[1]);
-            var all = MenuCatalog.Entries("All", character);
+            var all = MenuCatalog.Entries(MenuCatalog.AllTab, character);
             MenuEntry Find(string label) => all.FirstOrDefault(e => e.Label == label);
             string State() => $"casting={character.IsCasting} cast={character.CurrentSpellCast} locomotion={character.InLocomotion} emoting={controller.IsEmoting}";
             var stretch = Find("Idle Stretch");
@@ -1004,11 +1004,9 @@ namespace TooManyEmotes
             Log($"fake move {seconds:0.0} s: moved {(character.transform.position - start).magnitude:0.00} m");
         }
 
-        static bool IsEmoteLikeSkill(Character character, MenuEntry entry)
+        static bool IsEmoteLikeSkill(Character character, SkillEntry entry)
         {
-            // A skill entry's key holds the skill's numeric ID after its first six characters.
-            // int.Parse throws on any other form.
-            var skill = SkillEntry.FindLearned(character, int.Parse(entry.Key.Substring(6)));
+            var skill = SkillEntry.FindLearned(character, entry.ItemID);
             return skill != null && skill.ActivateEffectAnimType != Character.SpellCastType.NONE;
         }
 
@@ -1622,7 +1620,7 @@ namespace TooManyEmotes
             Transform Bone(string finger, string part) => animator.GetBoneTransform((HumanBodyBones)Enum.Parse(typeof(HumanBodyBones), "Right" + finger + part));
             // The tip is taken as the intermediate bone's first child; it is null when that bone
             // has no children.
-            Transform TipBone(string finger) { var d = Bone(finger, "Intermediate"); return d != null && d.childCount > 0 ? d.GetChild(0) : null; }
+            Transform TipBone(string finger) { var intermediate = Bone(finger, "Intermediate"); return intermediate != null && intermediate.childCount > 0 ? intermediate.GetChild(0) : null; }
             // This falls back to the intermediate bone's position when there is no tip bone. It
             // uses the tip's own child, the end of the finger, when one exists.
             Vector3 TipPosition(string finger)
@@ -1822,7 +1820,7 @@ namespace TooManyEmotes
 
             // The game's own entries: each must leave Locomotion and play
             // states of its own.
-            menu.SetCategory("Outward", false);
+            menu.SetCategory(MenuCatalog.OutwardTab, false);
             var previous = new List<string>();
             foreach (var probed in new[] { "Sit", "Fireworks", "Idle Stretch" })
             {
