@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TooManyEmotes.Tests
 {
-    // Jobs 3, 4, 8 and 9: playing emotes, bands, the camera zoom and co-op sync.
+    // Playing emotes, bands, the camera zoom and co-op sync.
     [Collection("host")]
     public class EmoteTests
     {

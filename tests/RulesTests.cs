@@ -4,8 +4,8 @@ using Xunit;
 
 namespace TooManyEmotes.Tests
 {
-    // The rules the jobs rest on: names, zoom inputs and limits, finger curl, entry guards, confirming
-    // with Interact.
+    // The rules the features rest on: names, zoom inputs and limits, finger curl, entry guards,
+    // confirming with Interact.
     [Collection("host")]
     public class RulesTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TooManyEmotes.Tests
 {
-    // Job 10: the in-game self test, started by the example's arguments as a player would.
+    // The in-game self test, started by the example's arguments as a player would.
     public class SelfTestTests
     {
         [Fact]

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace TooManyEmotes.Tests
 {
-    // Jobs 2, 5, 6, 7 and 11: the wheel, favourites, the game's poses and skills, the preview, a
-    // split-screen player's wheel on the gamepad.
+    // The wheel, favourites, the game's poses and skills, the preview, a split-screen player's
+    // wheel on the gamepad.
     [Collection("host")]
     public class WheelTests
     {
