@@ -495,11 +495,11 @@ namespace TooManyEmotes
             {
                 Transform socket = source.GetBoneTransform(hand);
                 if (socket == null) continue;
-                foreach (Transform bone in socket)
+                foreach (Transform child in socket)
                 {
                     // Only direct children of the hand bones are checked.
-                    if (driven.Contains(bone) || bone.GetComponentsInChildren<Renderer>(true).Length == 0) continue;
-                    Transform twin = copy.transform.Find(PathFrom(model, bone));
+                    if (driven.Contains(child) || child.GetComponentsInChildren<Renderer>(true).Length == 0) continue;
+                    Transform twin = copy.transform.Find(PathFrom(model, child));
                     if (twin != null)
                     {
                         // Held items are hidden rather than destroyed.

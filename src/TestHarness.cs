@@ -308,9 +308,9 @@ namespace TooManyEmotes
                 Frames++;
                 // Multiplying by the chest's inverse rotation gives each hand's rotation in the
                 // chest's frame, so turning the whole body does not count as hand motion.
-                var toWorld = Quaternion.Inverse(chest.rotation);
-                Left.Add(toWorld * left.rotation);
-                Right.Add(toWorld * right.rotation);
+                var toChest = Quaternion.Inverse(chest.rotation);
+                Left.Add(toChest * left.rotation);
+                Right.Add(toChest * right.rotation);
             }
         }
 
